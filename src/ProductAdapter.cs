@@ -321,8 +321,8 @@ public sealed class ProductAdapter : IProductAdapter
         try { using var tcp = new TcpClient(); await tcp.ConnectAsync(host, port, ct).AsTask().WaitAsync(TimeSpan.FromSeconds(8), ct); return new("Endpoints", raw, "OK", $"TCP open • {sw.ElapsedMilliseconds} ms", "Successful TCP connection.", raw, "Normal"); }
         catch (Exception ex) { return new("Endpoints", raw, "Critical", "TCP unavailable", ex.Message, raw, "Critical"); }
     }
-    static string Host(string s) => Uri.TryCreate(s, UriKind.Absolute, out var u) ? u.Host : s[..(s.LastIndexOf(':') is > 0 and var i ? i : s.Length)];
-    static int Port(string s) => Uri.TryCreate(s, UriKind.Absolute, out var u) ? u.Port : s.LastIndexOf(':') is > 0 and var i && int.TryParse(s[(i + 1)..], out var p) ? p : 443;
+    static string Host(string s) => Uri.TryCreate(s, UriKind.Absolute, out var u) && u.Host != "" ? u.Host : s[..(s.LastIndexOf(':') is > 0 and var i ? i : s.Length)];
+    static int Port(string s) => Uri.TryCreate(s, UriKind.Absolute, out var u) && u.Host != "" ? u.Port : s.LastIndexOf(':') is > 0 and var i && int.TryParse(s[(i + 1)..], out var p) ? p : 443;
     /// <summary>
     /// The name match ignores case, so "WinDefend" and "windefend" are both blocked.
     /// </summary>
