@@ -177,7 +177,7 @@ public sealed class ProductAdapter : IProductAdapter
     /// Protected names are refused before sc.exe is called, and the sc result is passed back
     /// whether or not it succeeded.
     /// </summary>
-    static async Task<ToolResult> Service(Finding? t, string action, CancellationToken ct) { if (t?.Category != "Services") return new(false, "Select a service first.", ""); if (Protected(t.Path)) return new(false, "Protected/core service action blocked.", ""); var r = await Command.Run("sc.exe", action + " \"" + t.Path + "\"", ct); return r; }
+    static async Task<ToolResult> Service(Finding? t, string action, CancellationToken ct) { if (t?.Category != "Services") return new(false, "Select a service first.", ""); if (Protected(t.Path)) return new(false, "Protected/core service action blocked.", ""); return await Command.Run("sc.exe", action + " \"" + t.Path + "\"", ct); }
     /// <summary>
     /// If stop fails, that result is returned and start is never tried; the 1.5-second pause before
     /// start can be cut short by ct.
@@ -301,7 +301,7 @@ public sealed class ProductAdapter : IProductAdapter
     /// </summary>
     static async Task<Finding> Endpoint(string raw, CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         if (Uri.TryCreate(raw, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
         {
             try
