@@ -338,16 +338,16 @@ public sealed class ProductAdapter : IProductAdapter
     /// </summary>
     static IEnumerable<Finding> Certificates()
     {
-        foreach (var root in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
+        foreach (var location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
         {
-            using var store = new X509Store(StoreName.My, root);
+            using var store = new X509Store(StoreName.My, location);
             store.Open(OpenFlags.ReadOnly);
             foreach (var cert in store.Certificates)
             {
                 var days = (cert.NotAfter - DateTime.Now).TotalDays;
                 // Expired certificates rate Critical and those with under 30 days left rate
                 // Review, so one with 12 days left is Review.
-                yield return new("Certificates", cert.GetNameInfo(X509NameType.SimpleName, false), days < 0 ? "Critical" : days < 30 ? "Review" : "OK", cert.NotAfter.ToString("d"), $"{root} personal certificate • {days:0} days remaining", cert.Thumbprint, days < 0 ? "Critical" : days < 30 ? "Review" : "Normal");
+                yield return new("Certificates", cert.GetNameInfo(X509NameType.SimpleName, false), days < 0 ? "Critical" : days < 30 ? "Review" : "OK", cert.NotAfter.ToString("d"), $"{location} personal certificate • {days:0} days remaining", cert.Thumbprint, days < 0 ? "Critical" : days < 30 ? "Review" : "Normal");
             }
         }
     }
